@@ -502,6 +502,9 @@ namespace SyneFen
         {
             if (e.Key == Key.Return) {
                 e.Handled = true;
+                // The text reaches the spinner here, not on each keystroke, so the setters' clamp
+                // does not rewrite a value of several digits while it is typed.
+                ((TextBox)sender).GetBindingExpression(TextBox.TextProperty).UpdateSource();
                 spinner.TryUploadFrequency();
             }
         }
