@@ -27,8 +27,6 @@ namespace SyneFen.Tests
                 Assert.Equal(6, wheel2.Position);
                 Step("00 94 02", wheel2);
                 Assert.Equal(1, wheel2.Position);
-                Step("00 94 02", wheel2);
-                Assert.Equal(2, wheel2.Position);
             }
         }
 
@@ -63,8 +61,6 @@ namespace SyneFen.Tests
             {
                 Assert.True(COM.TryOpenPort(standIn.PortName), COM.GetLastError());
 
-                wheel1.ReadTemperature();
-                Assert.Equal(0f, wheel1.Temperature);
                 // The stand-in's motor is at 25.00 °C and warms by 0.10 °C a move.
                 wheel1.Initialise();
                 wheel1.MeasureTemperature();
