@@ -347,8 +347,9 @@ namespace SyneFen
 
         public void RunSteps()
         {
-            // When validation is not flagged, the cached commandList runs as it is.
-            if (NeedValidation && !VerifyProgram())
+            // When validation is not flagged and the last check passed, the cached commandList runs
+            // as it is.
+            if ((NeedValidation || !ValidProgram) && !VerifyProgram())
             {
                 HighlightSyntaxError();
                 MessageBox.Show("Invalid Step Program!", "Error in Stepping", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -464,32 +465,31 @@ namespace SyneFen
             sw.Close();
         }
         /// <summary>
-        /// Sets every WAIT to StepDelay in both the list and the text. Each rebuilt line gets a
-        /// trailing '\n', the last one included, and the text is parsed again on next use.
+        /// Sets every WAIT to StepDelay in both the list and the text. The lines are joined again
+        /// with the '\n' they were split on, and the text is parsed again on next use.
         /// </summary>
         public void ChangeDelays()
         {
-            if (NeedValidation && !VerifyProgram())
+            if ((NeedValidation || !ValidProgram) && !VerifyProgram())
             {
                 HighlightSyntaxError();
                 MessageBox.Show("Invalid Step Program!", "Error in Stepping", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
-            string[] lines = StepProgram.Split('\n');
+            string[] lines = StepProgram?.Split('\n') ?? new string[0];
             for (int i=0; i<Math.Min(lines.Length, commandList.Count); i++)
             {
                 if(commandList[i].Item1 == CommandType.WAIT)
                 {
                     commandList[i] = Tuple.Create(CommandType.WAIT, StepDelay);
-                    // The '\r' keeps the CRLF form that the other lines still carry from the
-                    // split.
-                    lines[i] = "WAIT " + StepDelay.ToString() + '\r';
+                    // A line keeps the '\r' it carries from the split, so CRLF text stays CRLF.
+                    lines[i] = "WAIT " + StepDelay.ToString() + (lines[i].EndsWith("\r") ? "\r" : "");
                 }
             }
             StepProgram = "";
             for (int i = 0; i < lines.Length; i++)
             {
-                StepProgram += lines[i] + '\n';
+                StepProgram += (i > 0 ? "\n" : "") + lines[i];
             }
             NeedValidation = true;
         }
