@@ -212,10 +212,8 @@ namespace SyneFen
             byte lb = (byte)(flo & 0xFF);
             byte hb = (byte)((flo >> 8) & 0xFF);
 
-            byte[] flob = { lb, hb };
-            string command = "00 48 " + flob[0].ToString("x") + " " + flob[1].ToString("x");
-            bool success;
-            return COM.TrySendCommandAndProcessResponse(command, "Error Uploading Spin Frequency", __ => true, out success);
+            string command = "00 48 " + lb.ToString("x") + " " + hb.ToString("x");
+            return COM.TrySendCommandAndProcessResponse(command, "Error Uploading Spin Frequency", _ => true, out _);
         }
 
         public bool TryUploadWheelsToSpin(bool W1, bool W2)
@@ -238,8 +236,7 @@ namespace SyneFen
             {
                 command = "00 58 00";
             }
-            bool success;
-            return COM.TrySendCommandAndProcessResponse(command, "Error Uploading Wheels to Spin", __ => true, out success);
+            return COM.TrySendCommandAndProcessResponse(command, "Error Uploading Wheels to Spin", _ => true, out _);
         }
         /// <summary>
         /// The steps run in order, and any failure returns before the start command. Settings
