@@ -97,11 +97,9 @@ namespace SyneFen
             // The reset command goes out on a new thread so a slow controller reply does not block
             // the UI, and the response is discarded.
             new System.Threading.Thread(() => {
-                byte[] temp;
-
                 COM.TrySendCommandAndGetResponse(
                     "00 00",
-                    out temp
+                    out _
                 );
             }).Start();
         }
