@@ -358,7 +358,6 @@ namespace SyneFen
             if(wheel1.IsConnected) {wheel1.WriteBasicSettings();}
             if(wheel2.IsConnected) {wheel2.WriteBasicSettings();}
             Func<int, bool> stepFunc;
-            var COM = OptoSpinCOMInterface.Instance;
             // Both wheels move with one combined command. If no wheel is both selected and
             // connected, nothing runs.
             if (wheel1.IsConnected && IsWheel1Step && wheel2.IsConnected && IsWheel2Step)
